@@ -640,11 +640,17 @@ namespace MesDbBackup
                 }
                 catch (Exception ex)
                 {
-                    BeginInvoke(new Action(delegate
+                    // This also catches a result that cannot be sent because the form is gone, and
+                    // that error is dropped.
+                    try
                     {
-                        SetCfg(ex.Message, Theme.Bad);
-                        _btnTest.Enabled = true;
-                    }));
+                        BeginInvoke(new Action(delegate
+                        {
+                            SetCfg(ex.Message, Theme.Bad);
+                            _btnTest.Enabled = true;
+                        }));
+                    }
+                    catch (InvalidOperationException) { }
                 }
             });
         }
@@ -781,6 +787,8 @@ namespace MesDbBackup
                 // scan this directory.
                 _selectedPath = path;
                 _btnBackup.Enabled = false;
+                // The folder cannot change during the run, because polling scans it.
+                _btnBrowse.Enabled = false;
                 _bar.Style = ProgressBarStyle.Marquee;
                 _bar.Value = 0;
                 SetLog(new string[] { "开始备份到: " + path });
@@ -803,9 +811,13 @@ namespace MesDbBackup
             // handlers run on thread-pool threads, so the log update is marshalled to the UI
             // thread.
             if (string.IsNullOrEmpty(e.Data)) return;
-            // BeginInvoke requires the window handle. Output arriving after the form is gone would
-            // throw here.
-            BeginInvoke(new Action(delegate { AppendLog(e.Data); }));
+            // BeginInvoke requires the window handle. Output arriving after the form is gone is
+            // dropped.
+            try
+            {
+                BeginInvoke(new Action(delegate { AppendLog(e.Data); }));
+            }
+            catch (InvalidOperationException) { }
         }
 
         private void OnPoll(object sender, EventArgs e)
@@ -864,11 +876,12 @@ namespace MesDbBackup
             _poll.Stop();
             _running = false;
             _btnBackup.Enabled = true;
+            _btnBrowse.Enabled = true;
             _bar.Style = ProgressBarStyle.Continuous;
             bool fileOk = TestBackupFileOk(_selectedPath, _startedAt);
-            // The run counts as successful if the exit code is 0, or if a fresh backup file exists
-            // even when the exit code could not be read.
-            bool ok = code == 0 || fileOk;
+            // The run counts as successful if the exit code is 0, or, only when the exit code could
+            // not be read, if a fresh backup file exists.
+            bool ok = code == 0 || (code < 0 && fileOk);
 
             if (ok)
             {
@@ -886,6 +899,10 @@ namespace MesDbBackup
                 SetRun(msg, Theme.Bad);
             }
             _backupProc = null;
+            if (p != null)
+            {
+                try { p.Dispose(); } catch { }
+            }
         }
 
         private void OnClosing(object sender, FormClosingEventArgs e)

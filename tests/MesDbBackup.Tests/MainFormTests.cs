@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Windows.Forms;
 using Xunit;
@@ -70,6 +71,26 @@ namespace MesDbBackup.Tests
             File.WriteAllText(script, "# own copy");
             TestSupport.Call(null, "PrepareWorkDir", new object[] { dir });
             Assert.Equal("# own copy", File.ReadAllText(script));
+        }
+
+        [Fact]
+        public void FailedRunIsReportedEvenBesideAFreshBackup()
+        {
+            string dir = TestSupport.NewTempDir();
+            string previous = Path.Combine(dir, "mes_cloud_20260101_000000.sql.gz");
+            File.WriteAllBytes(previous, new byte[200]);
+            File.SetLastWriteTime(previous, DateTime.Now.AddMinutes(-1));
+            Process script = Process.Start(Environment.GetEnvironmentVariable("PWSH") ?? "pwsh", "-NoProfile -Command exit 1");
+            script.WaitForExit();
+            using (MainForm form = new MainForm())
+            {
+                TestSupport.SetField(form, "_selectedPath", dir);
+                TestSupport.SetField(form, "_startedAt", DateTime.Now);
+                TestSupport.SetField(form, "_running", true);
+                TestSupport.SetField(form, "_backupProc", script);
+                TestSupport.Call(form, "OnPoll", new object[] { null, EventArgs.Empty });
+                Assert.Equal("备份失败，退出码 1", TestSupport.Field<Label>(form, "_runStatus").Text);
+            }
         }
 
         [Fact]

@@ -36,6 +36,11 @@ namespace MesDbBackup.Tests
             return (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
         }
 
+        public static void SetField(object target, string name, object value)
+        {
+            typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(target, value);
+        }
+
         /// <summary>
         /// Calls a private MainForm method; an exception it throws comes out unwrapped.
         /// </summary>
