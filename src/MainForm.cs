@@ -36,7 +36,7 @@ namespace MesDbBackup
         private readonly Label _spaceHint;
         private readonly Label _progHint;
         private readonly Label _runStatus;
-        private readonly CheckBox _keepOld;
+        private readonly CheckBox _deleteOld;
         private readonly AiProgressBar _bar;
         private readonly TextBox _log;
         private readonly Button _btnTest;
@@ -259,7 +259,7 @@ namespace MesDbBackup
                 Text = "插入 U 盘或移动硬盘后选择目录，无需手输路径。",
             };
 
-            _keepOld = new CheckBox
+            _deleteOld = new CheckBox
             {
                 Text = "同时删除该目录中超过 7 天的旧备份（U 盘建议不勾选）",
                 ForeColor = Theme.Muted,
@@ -302,7 +302,7 @@ namespace MesDbBackup
             backupBody.Controls.Add(pickHead, 0, 0);
             backupBody.Controls.Add(_picked, 0, 1);
             backupBody.Controls.Add(_spaceHint, 0, 2);
-            backupBody.Controls.Add(_keepOld, 0, 3);
+            backupBody.Controls.Add(_deleteOld, 0, 3);
             backupBody.Controls.Add(_bar, 0, 4);
             backupBody.Controls.Add(_progHint, 0, 5);
             backupBody.Controls.Add(runRow, 0, 6);
@@ -742,7 +742,7 @@ namespace MesDbBackup
                 }
                 // 7 asks the script to remove backups older than seven days. 0 is passed when the
                 // box is unchecked.
-                int keep = _keepOld.Checked ? 7 : 0;
+                int keep = _deleteOld.Checked ? 7 : 0;
                 // The full path to Windows PowerShell is used when it exists. Otherwise the name
                 // is resolved through PATH.
                 string ps = Path.Combine(Environment.SystemDirectory, "WindowsPowerShell\\v1.0\\powershell.exe");
