@@ -193,7 +193,7 @@ namespace MesDbBackup
             Panel actionRow = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Card };
             _btnTest = MakeButton("测试连接", false);
             _btnTest.Location = new Point(4, 4);
-            _btnSave = MakeGoldButton("保存配置");
+            _btnSave = MakeCyanButton("保存配置");
             _btnSave.Location = new Point(122, 4);
             _btnTest.Click += new EventHandler(OnTest);
             _btnSave.Click += new EventHandler(OnSave);
@@ -577,7 +577,7 @@ namespace MesDbBackup
             return b;
         }
 
-        private static Button MakeGoldButton(string text)
+        private static Button MakeCyanButton(string text)
         {
             Button b = new Button();
             b.Text = text;
