@@ -84,15 +84,15 @@ namespace MesDbBackup
                 e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
                 e.Graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
                 using (LinearGradientBrush bg = new LinearGradientBrush(header.ClientRectangle,
-                    Color.FromArgb(10, 14, 24), Color.FromArgb(18, 12, 36), LinearGradientMode.Horizontal))
+                    Theme.Header, Color.FromArgb(18, 12, 36), LinearGradientMode.Horizontal))
                 {
                     e.Graphics.FillRectangle(bg, header.ClientRectangle);
                 }
-                using (Pen glow = new Pen(Color.FromArgb(180, 94, 234, 212), 2f))
+                using (Pen glow = new Pen(Color.FromArgb(180, Theme.Cyan), 2f))
                 {
                     e.Graphics.DrawLine(glow, 0, 0, header.Width, 0);
                 }
-                using (Pen edge = new Pen(Color.FromArgb(60, 129, 140, 248)))
+                using (Pen edge = new Pen(Color.FromArgb(60, Theme.Violet)))
                 {
                     e.Graphics.DrawLine(edge, 0, header.Height - 1, header.Width, header.Height - 1);
                 }
@@ -123,7 +123,7 @@ namespace MesDbBackup
                     Rectangle br = new Rectangle(badgeRight, 36, bw, 24);
                     using (GraphicsPath bp = Theme.RoundRect(br, 12))
                     using (SolidBrush fill = new SolidBrush(Color.FromArgb(40, 255, 255, 255)))
-                    using (Pen pen = new Pen(i == 2 ? Color.FromArgb(120, 94, 234, 212) : Color.FromArgb(50, 255, 255, 255)))
+                    using (Pen pen = new Pen(i == 2 ? Color.FromArgb(120, Theme.Cyan) : Color.FromArgb(50, 255, 255, 255)))
                     {
                         e.Graphics.FillPath(fill, bp);
                         e.Graphics.DrawPath(pen, bp);
@@ -244,7 +244,7 @@ namespace MesDbBackup
             };
             _picked.Paint += new PaintEventHandler(delegate(object s, PaintEventArgs e)
             {
-                using (Pen border = new Pen(Color.FromArgb(90, 94, 234, 212)) { DashStyle = DashStyle.Dash })
+                using (Pen border = new Pen(Color.FromArgb(90, Theme.Cyan)) { DashStyle = DashStyle.Dash })
                 {
                     e.Graphics.DrawRectangle(border, 1, 1, _picked.Width - 3, _picked.Height - 3);
                 }
