@@ -893,8 +893,7 @@ namespace MesDbBackup
             }
             else
             {
-                string c = code < 0 ? "未知" : code.ToString();
-                string msg = "备份失败，退出码 " + c;
+                string msg = "备份失败，退出码 " + (code < 0 ? "未知" : code.ToString());
                 AppendLog(msg);
                 SetRun(msg, Theme.Bad);
             }
